@@ -887,7 +887,7 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
                 File.Delete(pathFolder + "\\" + fileName);
             }
 
-            FontFactory.Register(@"c:\windows\fonts\tahoma.ttf");
+            FontFactory.Register(WebConfigurationManager.AppSettings["FontFile"].ToString());
 
             StyleSheet style = new StyleSheet();
 
@@ -899,7 +899,7 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
             style.LoadTagStyle("div", "vertical-align", "bottom");
             style.LoadTagStyle("div", "vertical-align", "super");
 
-            List<IElement> parsedList = HTMLWorker.ParseToList(new StringReader(tb), style);
+            List<IElement> parsedList = HtmlWorker.ParseToList(new StringReader(tb), style);
 
             Rectangle rec = null;
 
@@ -1072,7 +1072,7 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
         string path = "EJournalFiles";
         string zipFileName = "";
         string shopId = "";
-        string dtc = "";
+        string dtc = null;
 
 
         if (Request.QueryString.Get("shopId") != null) { shopId = Request.QueryString.Get("shopId").ToString(); }
