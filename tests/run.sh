@@ -4,7 +4,7 @@
 cd "$(dirname "$0")/.."
 dpkg -s poppler-utils >/dev/null 2>&1 || { apt-get update -qq; DEBIAN_FRONTEND=noninteractive apt-get install -y -qq poppler-utils >/dev/null; }
 ./start.sh || exit 1
-trap 'pkill -f "fastcgi-mono-server4.exe /applications=/:$PWD/src"; nginx -p "$PWD" -c nginx.conf -s stop' EXIT
+trap 'pkill -f "fastcgi-mono-server4.exe /applications=/:$PWD/src"; nginx -p "$PWD" -c nginx.conf -s stop 2>/dev/null' EXIT
 page=http://127.0.0.1:8080/EjournalReport/EjGenInvoiceFile.aspx
 exch=$(sed -n 's/.*key="ExchangeDirectory" value="\([^"]*\)".*/\1/p' src/Web.config)
 tmp=$(mktemp -d)
