@@ -5,7 +5,7 @@ using System.IO.Compression;
 
 namespace ComponentAce.Compression.Archiver
 {
-    public enum EncryptionAlgorithm { None, Aes128 }
+    public enum EncryptionAlgorithm { Aes128 }
 }
 
 namespace ComponentAce.Compression.ZipForge

@@ -93,7 +93,7 @@ regen 1,2
 check "more bills than printed receipts fails the shop" has "Failed. Cannot create pdf file.Because"
 check "unequal bill counts are named" has ": Shop One : Bill amount is not equal."
 check "bills with no printed receipts are named" has ": ร้านสอง : Data is not equal."
-check "a failed shop leaves the link for the others" has ">Download.Generate Success.[Some Shop]</a>"
+check "a failed shop changes the link text" has ">Download.Generate Success.[Some Shop]</a>"
 check "unequal receipts are recorded as failed" [ "$(history)" = "1 2026-03-02 99 Bill amount is not equal.
 2 2026-03-02 99 Data is not equal." ]
 check "unequal receipts write no PDF" [ -z "$(pdfs)" ]
