@@ -198,6 +198,8 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
                                     where = "ShopID = " + dtShopData.Rows[i]["ShopID"].ToString();
                                     drHistoryData = dtHistoryData.Select(where);
 
+                                    int countHistoryBefore = countHistory;
+
                                     if (drs_comm_total_bill_trans.GetUpperBound(0) >= 0 || drs_comm_total_bill_eprint.GetUpperBound(0) >= 0)
                                     {
                                         if (drs_comm_total_bill_trans.GetUpperBound(0) >= 0 && drs_comm_total_bill_eprint.GetUpperBound(0) >= 0)
@@ -294,10 +296,11 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
 
                                                 if (isGenerateHistory)
                                                 {
-                                                    sbSql.Append("\r\n DELETE FROM historyofcreateejournal WHERE ShopID = " + dtShopData.Rows[i]["ShopID"].ToString() + " AND SaleDate = '" + d.ToString("yyyy-MM-dd", new CultureInfo("en-GB")) + "';");
+                                                    // a receipt failure of this shop and day keeps its history row
+                                                    if (countHistory == countHistoryBefore) { sbSql.Append("\r\n DELETE FROM historyofcreateejournal WHERE ShopID = " + dtShopData.Rows[i]["ShopID"].ToString() + " AND SaleDate = '" + d.ToString("yyyy-MM-dd", new CultureInfo("en-GB")) + "';"); }
 
-                                                    sbSql.Append("\r\n INSERT INTO historyofcreateejournal(ShopID,SaleDate,Description,StartGenerateTime,EndGenerateTime,GenStatus,CreateDate,CreateBy,UpdateDate,UpdateBy,Deleted)");
-                                                    sbSql.Append("\r\n VALUES(" + dtShopData.Rows[i]["ShopID"].ToString() + ",'" + d.ToString("yyyy-MM-dd", new CultureInfo("en-GB")) + "','Success.','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", new CultureInfo("en-GB")) + "'");
+                                                    if (countHistory == countHistoryBefore) { sbSql.Append("\r\n INSERT INTO historyofcreateejournal(ShopID,SaleDate,Description,StartGenerateTime,EndGenerateTime,GenStatus,CreateDate,CreateBy,UpdateDate,UpdateBy,Deleted)"); }
+                                                    if (countHistory == countHistoryBefore) { sbSql.Append("\r\n VALUES(" + dtShopData.Rows[i]["ShopID"].ToString() + ",'" + d.ToString("yyyy-MM-dd", new CultureInfo("en-GB")) + "','Success.','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", new CultureInfo("en-GB")) + "'"); }
 
                                                     dtTransactionData = getTransactionDataFullTax(dtShopData.Rows[i]["ShopID"].ToString(), drShopData[j]["ComputerID"].ToString(), d.ToString("yyyy-MM-dd", new CultureInfo("en-GB")));
                                                     dtEJData = getFullTaxEJData(dtShopData.Rows[i]["ShopID"].ToString(), drShopData[j]["ComputerID"].ToString(), d.ToString("yyyy-MM-dd", new CultureInfo("en-GB")));
@@ -308,7 +311,7 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
 
                                                     createEJournalPDF(dirPath, EJFileName, sbTb.ToString());
 
-                                                    sbSql.Append(",'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", new CultureInfo("en-GB")) + "',1,NOW()," + staffId + ",NOW()," + staffId + ",0);");
+                                                    if (countHistory == countHistoryBefore) { sbSql.Append(",'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", new CultureInfo("en-GB")) + "',1,NOW()," + staffId + ",NOW()," + staffId + ",0);"); }
 
                                                     resultText = resultText + "<br />Full Tax " + d.ToString("dd/MM/yyyy") + " : " + dtShopData.Rows[i]["ProductLevelName"].ToString() + " : Success.";
                                                 }
@@ -698,6 +701,8 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
                 {
                     arrFont = null;
 
+                    if (rsTrans.Rows[ii]["PrintReceiptType"].ToString() != PrintReceiptType[i].ToString()) { continue; }
+
                     where = "TransactionID = " + rsTrans.Rows[ii]["TransactionID"].ToString();
 
                     where+=" AND PrintReceiptType = " + PrintReceiptType[i];
@@ -873,6 +878,7 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
         catch (Exception x)
         {
             lbShowTb.Text = x.Message + " : " + x.StackTrace;
+            throw;
         }
     }
 
@@ -935,13 +941,14 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
         catch (Exception x)
         {
             lbShowTb.Text = x.Message + " : " + x.StackTrace;
+            throw;
         }
     }
 
     protected void createZIPFile(string folderName, ref string refZipFileName, string shopId)
     {
         string dirPath = WebConfigurationManager.AppSettings["ExchangeDirectory"].ToString();
-        string zipFileName = "EJournalFiles_" + string.Format("{0:ddMMyyyyhhMMss}", DateTime.Now);
+        string zipFileName = "EJournalFiles_" + string.Format("{0:ddMMyyyyHHmmss}", DateTime.Now);
 
         string[] shopIdArr = shopId.Split(',');
 
@@ -974,19 +981,21 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
             {
                 zip.AddFiles(dirPath + folderName);
             }
-
-            zip.CloseArchive();
         }
         catch (Exception x)
         {
             lbShowTb.Text = x.Message + " : " + x.StackTrace;
+        }
+        finally
+        {
+            zip.CloseArchive();
         }
     }
 
     protected void createZIPFile(string folderName, ref string refZipFileName, string shopId, string shopName, string year, string month)
     {
         string dirPath = WebConfigurationManager.AppSettings["ExchangeDirectory"].ToString();
-        string zipFileName = "EJournalFiles_" + string.Format("{0:ddMMyyyyhhMMss}", DateTime.Now);
+        string zipFileName = "EJournalFiles_" + string.Format("{0:ddMMyyyyHHmmss}", DateTime.Now);
 
         string[] shopIdArr = shopId.Split(',');
 
@@ -1017,12 +1026,14 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
             {
                 zip.AddFiles(dirPath + folderName);
             }
-
-            zip.CloseArchive();
         }
         catch (Exception x)
         {
             lbShowTb.Text = x.Message + " : " + x.StackTrace;
+        }
+        finally
+        {
+            zip.CloseArchive();
         }
     }
 
@@ -1075,8 +1086,8 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
         string dtc = null;
 
 
-        if (Request.QueryString.Get("shopId") != null) { shopId = Request.QueryString.Get("shopId").ToString(); }
-        if (Request.QueryString.Get("reGenDate") != null) { dtc = Request.QueryString.Get("reGenDate").ToString(); }
+        if (Request.QueryString.Get("shopId") != null) { shopId = cleanIdList(Request.QueryString.Get("shopId").ToString()); }
+        if (!string.IsNullOrEmpty(Request.QueryString.Get("reGenDate"))) { dtc = Request.QueryString.Get("reGenDate").ToString(); }
 
         Convert.ToDateTime(dtc);
 

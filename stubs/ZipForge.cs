@@ -46,7 +46,7 @@ namespace ComponentAce.Compression.ZipForge
 
         public void CloseArchive()
         {
-            archive.Dispose();
+            if (archive != null) { archive.Dispose(); }
         }
     }
 }

@@ -82,6 +82,8 @@ reset; { bill 1 1 101 "$day"; bill 2 2 201 "$day"; } | load
 download "$page"
 check "download answers 200 with an attachment" grep -qiz "^HTTP/1.1 200 .*Content-Disposition: attachment" "$tmp/headers"
 check "download from the plain page zips all PDFs" [ "$(zipped)" = "$(pdfs)" -a "$(pdfs | wc -l)" = 2 ]
+download "$page?reGenDate="
+check "download from a page opened with an empty reGenDate answers the zip" grep -qi "^Content-Disposition: attachment" "$tmp/headers"
 reset; { bill 1 1 101 "$yesterday"; bill 2 2 201 "$yesterday"; } | load
 download "$page?reGen=1&shopId=2&reGenDate=$yesterday&reGenToDate=$yesterday"
 check "download for one shop zips that shop's folder" [ "$(zipped)" = "EJournalFiles/ร้านสอง/$(th "$yesterday" | cut -d_ -f1)/EJ_S002_$(th "$yesterday")_02.pdf" ]
@@ -115,6 +117,21 @@ check "a shopId with no number finds no shop" [ "$(label)" = "No transaction dat
 curl -s -o "$tmp/page" "$page?reGen=1&shopId=1"
 check "reGen without dates shows nothing" has '<span id="lbShowTb"></span>'
 check "bad or missing query values write nothing" [ -z "$(history)$(pdfs)" ]
+
+echo "writing: one result per shop and day, each printout once, files that cannot be written"
+reset; { sale 1 1 301 2026-03-02; bill 1 1 302 2026-03-02; invoice 1 1 901 2026-03-02; invoiceprinted 1 1 901 2026-03-02; } | load
+regen 1
+check "a full tax success keeps the day's receipt failure" [ "$(history)" = "1 2026-03-02 99 Bill amount is not equal." ]
+reset; { bill 1 1 301 2026-03-02; lines 301 1 2 "COPY 301"; } | load
+regen 1
+check "a bill printed as types 0 and 2 shows each once" [ "$(text EJ_S001_2569_03_02_01.pdf | grep -o 'RECEIPT 301\|COPY 301')" = "RECEIPT 301
+COPY 301" ]
+reset; bill 1 1 301 2026-03-02 | load; mkdir -p "$exch"EJournalFiles/"Shop One"/2569/EJ_S001_2569_03_02_01.pdf
+regen 1
+check "a PDF that cannot be written is not recorded as written" [ -z "$(history)" ]
+reset; bill 1 1 301 2026-03-02 | load; mkdir -p "$exch"EJournalFiles/"Shop One"; touch "$exch"EJournalFiles/"Shop One"/2569
+regen 1
+check "a folder that cannot be made is not recorded as written" [ -z "$(history)" ]
 
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
