@@ -297,10 +297,13 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
                                                 if (isGenerateHistory)
                                                 {
                                                     // a receipt failure of this shop and day keeps its history row
-                                                    if (countHistory == countHistoryBefore) { sbSql.Append("\r\n DELETE FROM historyofcreateejournal WHERE ShopID = " + dtShopData.Rows[i]["ShopID"].ToString() + " AND SaleDate = '" + d.ToString("yyyy-MM-dd", new CultureInfo("en-GB")) + "';"); }
+                                                    if (countHistory == countHistoryBefore)
+                                                    {
+                                                        sbSql.Append("\r\n DELETE FROM historyofcreateejournal WHERE ShopID = " + dtShopData.Rows[i]["ShopID"].ToString() + " AND SaleDate = '" + d.ToString("yyyy-MM-dd", new CultureInfo("en-GB")) + "';");
 
-                                                    if (countHistory == countHistoryBefore) { sbSql.Append("\r\n INSERT INTO historyofcreateejournal(ShopID,SaleDate,Description,StartGenerateTime,EndGenerateTime,GenStatus,CreateDate,CreateBy,UpdateDate,UpdateBy,Deleted)"); }
-                                                    if (countHistory == countHistoryBefore) { sbSql.Append("\r\n VALUES(" + dtShopData.Rows[i]["ShopID"].ToString() + ",'" + d.ToString("yyyy-MM-dd", new CultureInfo("en-GB")) + "','Success.','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", new CultureInfo("en-GB")) + "'"); }
+                                                        sbSql.Append("\r\n INSERT INTO historyofcreateejournal(ShopID,SaleDate,Description,StartGenerateTime,EndGenerateTime,GenStatus,CreateDate,CreateBy,UpdateDate,UpdateBy,Deleted)");
+                                                        sbSql.Append("\r\n VALUES(" + dtShopData.Rows[i]["ShopID"].ToString() + ",'" + d.ToString("yyyy-MM-dd", new CultureInfo("en-GB")) + "','Success.','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", new CultureInfo("en-GB")) + "'");
+                                                    }
 
                                                     dtTransactionData = getTransactionDataFullTax(dtShopData.Rows[i]["ShopID"].ToString(), drShopData[j]["ComputerID"].ToString(), d.ToString("yyyy-MM-dd", new CultureInfo("en-GB")));
                                                     dtEJData = getFullTaxEJData(dtShopData.Rows[i]["ShopID"].ToString(), drShopData[j]["ComputerID"].ToString(), d.ToString("yyyy-MM-dd", new CultureInfo("en-GB")));
