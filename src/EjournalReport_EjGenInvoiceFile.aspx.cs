@@ -749,7 +749,7 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
                                             }
                                             else
                                             {
-                                                sbTb.Append(compaerStr(drFindEJData[x]["LineType"].ToString()));
+                                                sbTb.Append(colspanOfLineType(drFindEJData[x]["LineType"].ToString()));
                                             }
 
                                             sbTb.Append("<span style=\"font-family:Tahoma; font-size:" + arrFont[1].Replace(",", "") + ";\">" + drFindEJData[x]["LeftText"].ToString() + "</span>");
@@ -769,7 +769,7 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
                                             else
                                             {
                                                 sbTb.Append("<td align='center'");
-                                                sbTb.Append(compaerStr(drFindEJData[x]["LineType"].ToString()));
+                                                sbTb.Append(colspanOfLineType(drFindEJData[x]["LineType"].ToString()));
                                             }
                                             sbTb.Append("<span style=\"font-family:Tahoma; font-size:" + arrFont[1].Replace(",", "") + ";\">" + drFindEJData[x]["CenterText"].ToString() + "</span>");
                                             sbTb.Append("</td>");
@@ -789,7 +789,7 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
                                             }
                                             else
                                             {
-                                                sbTb.Append(compaerStr(drFindEJData[x]["LineType"].ToString()));
+                                                sbTb.Append(colspanOfLineType(drFindEJData[x]["LineType"].ToString()));
                                             }
 
                                             sbTb.Append("<span style=\"font-family:Tahoma; font-size:" + arrFont[1].Replace(",", "") + ";\">" + drFindEJData[x]["RightText"].ToString() + "</span>");
@@ -825,10 +825,8 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
         return sbTb;
     }
 
-    protected string compaerStr(string strLinetype)
+    protected string colspanOfLineType(string strLinetype)
     {
-        string[] ccc;
-
         string[] lineType = {"1",
                  "2",
                  "3",
@@ -840,13 +838,11 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
 
         string returnStr;
 
-        ccc = lineType;
-
         returnStr = "";
 
-        for (int cd = 0; cd < ccc.Length; cd++)
+        for (int i = 0; i < lineType.Length; i++)
         {
-            if (strLinetype.Equals(ccc[cd].ToString()))
+            if (strLinetype.Equals(lineType[i]))
             {
                 returnStr = " colspan='4'>";
             }
