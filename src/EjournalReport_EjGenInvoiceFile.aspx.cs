@@ -121,8 +121,8 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
                     if (Request.QueryString.Get("reGenDate") != null && Request.QueryString.Get("reGenToDate") != null)
                     {
                         shopId = cleanIdList(Request.QueryString.Get("shopId").ToString());
-                        genDate = DateTime.Parse(Request.QueryString.Get("reGenDate").ToString(), new CultureInfo("en-GB")).ToString("yyyy-MM-dd", new CultureInfo("en-GB")); // gene date in table
-                        toDate = DateTime.Parse(Request.QueryString.Get("reGenToDate").ToString(), new CultureInfo("en-GB")).ToString("yyyy-MM-dd", new CultureInfo("en-GB")); // gene date in table
+                        genDate = DateTime.Parse(Request.QueryString.Get("reGenDate"), new CultureInfo("en-GB")).ToString("yyyy-MM-dd", new CultureInfo("en-GB")); // gene date in table
+                        toDate = DateTime.Parse(Request.QueryString.Get("reGenToDate"), new CultureInfo("en-GB")).ToString("yyyy-MM-dd", new CultureInfo("en-GB")); // gene date in table
                     }
                     else
                     {
@@ -865,7 +865,7 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
     {
         try
         {
-            pathFolder = pathFolder + "" + shopName + "\\" + year + "\\" + month;
+            pathFolder = pathFolder + shopName + "\\" + year + "\\" + month;
 
             if (!Directory.Exists(pathFolder))
             {
@@ -963,7 +963,6 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
         try
         {
             // Creating Zip file (Instance of ZipForge class)
-            zip = new ZipForge();
             zip.FileName = dirPath + zipFileName + ".zip";
             zip.EncryptionAlgorithm = ComponentAce.Compression.Archiver.EncryptionAlgorithm.Aes128;
             zip.Options.Recurse = false;
@@ -1010,7 +1009,6 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
         try
         {
             // Creating Zip file (Instance of ZipForge class)
-            zip = new ZipForge();
             zip.FileName = dirPath + zipFileName + ".zip";
             zip.EncryptionAlgorithm = ComponentAce.Compression.Archiver.EncryptionAlgorithm.Aes128;
             zip.Options.Recurse = false;
@@ -1058,14 +1056,12 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
         {
             if (File.Exists(filepath))
             {
-                System.IO.FileInfo objFile = new System.IO.FileInfo(filepath);
-                long FileSize;
-                FileSize = objFile.Length;
+                FileInfo objFile = new FileInfo(filepath);
 
                 Response.ClearContent();
                 Response.ContentType = MimeType(Path.GetExtension(filepath));
                 Response.AddHeader("Content-Disposition", string.Format("attachment; filename = {0}", Path.GetFileName(filepath)));
-                Response.AddHeader("Content-Length", FileSize.ToString("F0"));
+                Response.AddHeader("Content-Length", objFile.Length.ToString("F0"));
 
                 Response.TransmitFile(filepath);
                 Response.End();
@@ -1085,8 +1081,8 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
         string dtc = null;
 
 
-        if (Request.QueryString.Get("shopId") != null) { shopId = cleanIdList(Request.QueryString.Get("shopId").ToString()); }
-        if (!string.IsNullOrEmpty(Request.QueryString.Get("reGenDate"))) { dtc = Request.QueryString.Get("reGenDate").ToString(); }
+        if (Request.QueryString.Get("shopId") != null) { shopId = cleanIdList(Request.QueryString.Get("shopId")); }
+        if (!string.IsNullOrEmpty(Request.QueryString.Get("reGenDate"))) { dtc = Request.QueryString.Get("reGenDate"); }
 
         Convert.ToDateTime(dtc);
 
