@@ -1078,13 +1078,13 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
         string path = "EJournalFiles";
         string zipFileName = "";
         string shopId = "";
-        string dtc = null;
+        string reGenDate = null;
 
 
         if (Request.QueryString.Get("shopId") != null) { shopId = cleanIdList(Request.QueryString.Get("shopId")); }
-        if (!string.IsNullOrEmpty(Request.QueryString.Get("reGenDate"))) { dtc = Request.QueryString.Get("reGenDate"); }
+        if (!string.IsNullOrEmpty(Request.QueryString.Get("reGenDate"))) { reGenDate = Request.QueryString.Get("reGenDate"); }
 
-        Convert.ToDateTime(dtc);
+        Convert.ToDateTime(reGenDate);
 
         createZIPFile(path, ref zipFileName, shopId);
 
