@@ -54,7 +54,7 @@ today=$(date +%F) yesterday=$(date -d yesterday +%F)
 day=$today other=$yesterday
 [ "$(date +%-H)" -lt 11 ] && day=$yesterday other=$today
 
-echo "job 1: the plain page generates for today, for yesterday before 11:00"
+echo "plain page: generates for today, for yesterday before 11:00"
 reset; { bill 1 1 101 "$today"; bill 1 1 102 "$yesterday"; } | load
 curl -s -o "$tmp/page" "$page"
 check "plain page says Success." [ "$(label)" = "Success." ]
@@ -63,7 +63,7 @@ check "plain page writes the receipt PDF of $day" pdf "EJ_S001_$(th "$day")_01.p
 check "plain page leaves $other alone" not pdf "EJ_S001_$(th "$other")_01.pdf"
 check "plain page records the run" [ "$(history)" = "1 $day 1 Success." ]
 
-echo "job 2: regeneration of shops 1,2 over two days"
+echo "regeneration: shops 1,2 over two days"
 reset; { bill 1 1 101 "$yesterday"; bill 1 1 102 "$today"; invoice 1 1 901 "$today"; invoiceprinted 1 1 901 "$today"; bill 2 2 201 "$today"; } | load
 curl -s -o "$tmp/page" "$page?reGen=1&shopId=1,2&reGenDate=$yesterday&reGenToDate=$today"
 check "regeneration says Success." [ "$(label)" = "Success." ]
@@ -77,7 +77,7 @@ check "regeneration records each shop and day" [ "$(history)" = "1 $yesterday 1 
 1 $today 1 Success.
 2 $today 1 Success." ]
 
-echo "job 3: the Download link returns the zip of the PDFs written"
+echo "download: the Download link returns the zip of the PDFs written"
 reset; { bill 1 1 101 "$day"; bill 2 2 201 "$day"; } | load
 download "$page"
 check "download answers 200 with an attachment" grep -qiz "^HTTP/1.1 200 .*Content-Disposition: attachment" "$tmp/headers"
