@@ -95,7 +95,6 @@ public class EjournalReport_EjGenInvoiceFile : System.Web.UI.Page
             DataTable dtBillTransaction = new DataTable();
 
             DataRow[] drShopData = null;
-            DataRow[] drTransactionData = null;
 
             DataRow[] drs_comm_total_bill_trans = null;
             DataRow[] drs_comm_total_bill_eprint = null;
